@@ -10,7 +10,7 @@ using System.Reflection;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+    public enum HideFlags { HideAndDontSave = 61 }
 
     public class Object
     {
@@ -166,7 +166,7 @@ namespace UnityEngine
         public Vector2 sizeDelta { get; set; }
     }
 
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     public class Canvas : Component
     {
@@ -270,7 +270,7 @@ namespace UnityEngine
 
     public struct Quaternion
     {
-        public float x, y, z, w;
+        public float w;
         public static Quaternion identity => new Quaternion { w = 1f };
     }
 
@@ -285,9 +285,9 @@ namespace UnityEngine
         public static float unscaledTime => (float)Clock.Elapsed.TotalSeconds;
     }
 
-    public enum EventType { KeyDown, KeyUp, Repaint, Layout, Used }
+    public enum EventType { KeyDown, Repaint, Layout, Used }
 
-    public enum KeyCode { None, Backspace, Return, Escape, Space, UpArrow, DownArrow, KeypadEnter, F8 }
+    public enum KeyCode { None, Backspace, Return, Escape, UpArrow, DownArrow, KeypadEnter, F8 }
 
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
 
@@ -321,7 +321,7 @@ namespace UnityEngine.SceneManagement
         public string name { get; internal set; }
     }
 
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
 
     public static class SceneManager
     {
