@@ -274,14 +274,11 @@ namespace PeakTTS
         private static string DetectLatinLanguage(string text)
         {
             string value = (text ?? string.Empty).ToLowerInvariant();
-            // Letters used only by one language decide the result before word scoring starts. The
-            // order matters: "ó" also appears in Polish, so Polish is tested first.
+            // Letters used only by one language decide the result before word scoring starts.
             if (ContainsAny(value, "ą", "ć", "ę", "ł", "ń", "ś", "ź", "ż")) return "pl";
             if (ContainsAny(value, "č", "ď", "ě", "ň", "ř", "š", "ť", "ů", "ž")) return "cs";
             if (ContainsAny(value, "ğ", "ı", "ş")) return "tr";
-            // Any "ó" that gets past the Polish and Czech checks is taken to mean Hungarian,
-            // including Spanish or Portuguese text.
-            if (ContainsAny(value, "ő", "ű", "ó")) return "hu";
+            if (ContainsAny(value, "ő", "ű")) return "hu";
             if (ContainsAny(value, "ß")) return "de";
             if (ContainsAny(value, "ñ", "¿", "¡")) return "es";
             if (ContainsAny(value, "ã", "õ")) return "pt";

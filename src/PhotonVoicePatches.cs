@@ -552,7 +552,7 @@ internal static class PhotonVoicePatches
     private static bool TryGetEncoderFormat(object voice, Array frame, out int rate, out int channels, out int size)
     {
         rate = channels = size = 0;
-        if (!TtsMixer.HasAudio || !PhotonVoiceBridge.TryGetFormat(voice, 0, out rate, out channels, out size)) return false;
+        if (!TtsMixer.HasAudio || !PhotonVoiceBridge.TryGetFormat(voice, frame?.Length ?? 0, out rate, out channels, out size)) return false;
 
         // Only add to a complete outgoing encoder frame. If another processor has already
         // changed the shape, leave Photon's frame untouched instead of making bad audio.

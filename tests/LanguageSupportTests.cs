@@ -18,6 +18,7 @@ namespace PeakTTS.Tests
         [InlineData("漢字とかな", "ja")]
         [InlineData("你好世界", "zh-cn")]
         [InlineData("Zażółć gęślą jaźń", "pl")]
+        [InlineData("¡Hola! ¿Dónde está la biblioteca?", "es")]
         [InlineData("Das ist nicht mein Hund", "de")]
         [InlineData("the cat", "")]
         [InlineData("jeg er ikke her og det", "")]

@@ -37,6 +37,21 @@ namespace PeakTTS.Tests
                 stereo.PushData(new short[960]);
                 Assert.True(stereo.Transmitted.TryDequeue(out short[] frame));
                 Assert.All(frame, v => Assert.InRange(v, 16000, 16500));
+
+                // VoiceInfo says 48 kHz, but 480 values per 20 ms frame carry 24 kHz.
+                var halfRate = new LocalVoiceFramed<float>(new VoiceInfo { SamplingRate = 48000, Channels = 1, FrameSize = 480, FrameDurationUs = 20000 });
+                host.Recorder.voice = halfRate;
+                host.Frame();
+                Drain();
+                TtsMixer.Enqueue(Tone(0.5f, 0.1));
+                int sent = 0;
+                for (int i = 0; i < 20 && TtsMixer.HasAudio; i++)
+                {
+                    halfRate.PushData(new float[480]);
+                    Assert.True(halfRate.Transmitted.TryDequeue(out float[] half));
+                    sent += half.Count(s => s > 0.25f);
+                }
+                Assert.InRange(sent, 2400 - 480, 2400 + 480);
             }
         }
 
