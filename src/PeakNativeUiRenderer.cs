@@ -474,6 +474,9 @@ namespace PeakTTS
                 return false;
             }
 
+            // A canvas destroyed from outside took its slots with it, so the pools start empty.
+            DestroyCanvas();
+
             try
             {
                 _canvasObject = new GameObject(

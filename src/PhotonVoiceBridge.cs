@@ -405,8 +405,8 @@ namespace PeakTTS
                     }
                 }
                 // Turns transmission back off only if EnableSyntheticTransmit was the one that
-                // turned it on.
-                StopSyntheticTransmit();
+                // turned it on, and only while no newer worker holds the slot.
+                StopSyntheticTransmit(currentThread);
             }
         }
 
@@ -594,7 +594,7 @@ namespace PeakTTS
             }
         }
 
-        private static void StopSyntheticTransmit()
+        private static void StopSyntheticTransmit(Thread endingWorker = null)
         {
             object voice;
             System.Reflection.PropertyInfo property;
@@ -602,6 +602,10 @@ namespace PeakTTS
 
             lock (Sync)
             {
+                // An ending worker leaves the override to a newer worker that already took over.
+                if (endingWorker != null && _fallbackThread != null && !ReferenceEquals(_fallbackThread, endingWorker))
+                    return;
+
                 // State is taken and cleared under the lock, so the restore runs at most once even
                 // if several callers stop at the same time.
                 voice = _syntheticTransmitVoice;

@@ -93,6 +93,11 @@ namespace PeakTTS.Tests
                 host.Frame();
                 Assert.True(Live<Canvas>().Single() != null);
                 Assert.Equal(2, host.Screen().Length);
+
+                // Destroyed from outside, the canvas is rebuilt with new slots.
+                Object.Destroy(Live<Canvas>().Single().gameObject);
+                host.Frame();
+                Assert.Equal(2, host.Screen().Length);
             }
         }
 
