@@ -135,7 +135,6 @@ namespace PeakTTS
 
                 // This call blocks with no timeout, so a hung engine stalls the calling thread.
                 process.WaitForExit();
-                process.WaitForExit();
                 if (process.ExitCode != 0)
                     throw new InvalidOperationException($"{label} exited with code {process.ExitCode}: {stderr}\n{stdout}");
             }

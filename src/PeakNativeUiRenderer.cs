@@ -408,7 +408,6 @@ namespace PeakTTS
             DestroyCanvas();
             _nativeFont = null;
             ReleaseNativeMaterial();
-            _nativeFont = null;
             _nextFontScanAt = 0f;
             _loggedFontReady = false;
         }
@@ -418,7 +417,6 @@ namespace PeakTTS
             DestroyCanvas();
             _nativeFont = null;
             ReleaseNativeMaterial();
-            _nativeFont = null;
         }
 
         private void ResolveTypes()
