@@ -61,7 +61,8 @@ internal static class PhotonVoicePatches
             }
 
             // Voice can be sent as float PCM, but other Photon implementations can use short.
-            // Both are LocalVoice<T>, so one strictly typed closed-generic patch covers each variant.
+            // Both are LocalVoiceFramed<T>, so one strictly typed closed-generic patch covers each
+            // variant.
             return PatchSampleType(harmony, open, typeof(float), log) +
                    PatchSampleType(harmony, open, typeof(short), log);
         }
@@ -216,14 +217,14 @@ internal static class PhotonVoicePatches
             Type deviceType = arguments[0];
             // The device is a boxed default instance. FieldInfo.SetValue on a boxed value changes
             // that box, so the same object is filled in and added.
-            object invalidDevice = Activator.CreateInstance(deviceType);
+            object miclessDevice = Activator.CreateInstance(deviceType);
             FieldInfo id = AccessTools.Field(deviceType, "id");
             FieldInfo name = AccessTools.Field(deviceType, "name");
             if (id == null || name == null) return;
 
-            id.SetValue(invalidDevice, MiclessDeviceName);
-            name.SetValue(invalidDevice, MiclessDeviceName);
-            choices.Add(invalidDevice);
+            id.SetValue(miclessDevice, MiclessDeviceName);
+            name.SetValue(miclessDevice, MiclessDeviceName);
+            choices.Add(miclessDevice);
         }
         catch (Exception e)
         {
@@ -390,7 +391,7 @@ internal static class PhotonVoicePatches
     {
         // The backtick suffix is the runtime name of a generic type definition with one type
         // parameter. Every loaded assembly is searched, and one that throws on lookup is skipped.
-        string fullName = "Photon.Voice.LocalVoiceFramed" + '`' + "1";
+        string fullName = "Photon.Voice.LocalVoiceFramed`1";
         foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
         {
             try
